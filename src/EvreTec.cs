@@ -111,7 +111,7 @@ namespace EvreTec
                 };
 
                 string jsonData = JsonConvert.SerializeObject(info);
-                await SendStringToApiAsync(RalsatoApiUrl, jsonData, AppId);
+                await SendStringToApiAsync(Environment.GetEnvironmentVariable("RALSATO_API_URL") ?? RalsatoApiUrl, jsonData, AppId);
                 return true;
             }
             catch
