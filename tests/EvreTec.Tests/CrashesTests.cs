@@ -16,7 +16,7 @@ namespace EvreTec.Tests
         [InlineData(false)]
         public async Task TrackErrorWithResultPostsReport(bool thrown)
         {
-            var listener = StartListener(out string url);
+            var listener = StartListener(out _);
             var appId = Guid.NewGuid();
             Exception ex = new InvalidOperationException("disk full");
             if (thrown)
