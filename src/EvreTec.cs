@@ -48,7 +48,7 @@ namespace EvreTec
             er.logKind = "0";
             var sent = false;
 
-            Task.Factory.StartNew(async () =>
+            await Task.Run(async () =>
             {
                 while (!sent)
                 {

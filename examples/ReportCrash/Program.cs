@@ -15,14 +15,12 @@ namespace EvreTec.Examples
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Report queued: " + await Crashes.TrackErrorWithResult(ex, AppId));
+                Console.WriteLine("Report sent: " + await Crashes.TrackErrorWithResult(ex, AppId));
             }
             if (args.Length > 1)
             {
                 await Crashes.SendStringToApiAsync(Environment.GetEnvironmentVariable("RALSATO_API_URL"), args[1], AppId);
             }
-            Console.WriteLine("Reports go out in the background; press Enter to end.");
-            Console.ReadLine();
         }
     }
 }

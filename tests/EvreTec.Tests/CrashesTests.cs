@@ -31,9 +31,11 @@ namespace EvreTec.Tests
                 }
             }
 
-            Assert.True(await Crashes.TrackErrorWithResult(ex, appId));
+            var result = Crashes.TrackErrorWithResult(ex, appId);
+            Assert.False(result.IsCompleted);
 
             var report = JsonConvert.DeserializeObject<ErrorReport>((await Receive(listener, 200)).Body);
+            Assert.True(await result.WaitAsync(TimeSpan.FromSeconds(30)));
             listener.Stop();
             Assert.Equal(appId, report.appGuid);
             Assert.Equal("0", report.logKind);
@@ -48,15 +50,17 @@ namespace EvreTec.Tests
             var listener = StartListener(out string url);
             var appId = Guid.NewGuid();
 
-            await Crashes.SendStringToApiAsync(url, "hello log", appId);
+            var send = Crashes.SendStringToApiAsync(url, "hello log", appId);
 
             var first = await Receive(listener, 500);
+            Assert.False(send.IsCompleted);
             Assert.Equal("application/json", first.Request.ContentType);
             Assert.Equal("/Api/Apps/LogInfo", first.Request.Url.AbsolutePath);
             var report = JsonConvert.DeserializeObject<ErrorReport>(first.Body);
             Assert.Equal("hello log", report.message);
             Assert.Equal(appId, report.appGuid);
             var second = await Receive(listener, 200);
+            await send.WaitAsync(TimeSpan.FromSeconds(30));
             listener.Stop();
             Assert.Equal(first.Body, second.Body);
         }
