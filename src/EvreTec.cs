@@ -9,7 +9,6 @@ using System.IO;
 
 namespace EvreTec
 {
-    using System;
     using System.Threading.Tasks;
 
     public class appInfo
@@ -40,9 +39,7 @@ namespace EvreTec
         {
             var er = new ErrorReport();
             er.appGuid = AppId;
-            string _appVersion = "";
-            _appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "Inconnue";
-            er.appVersion = _appVersion;
+            er.appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "Inconnue";
 
             er.message = data;
             er.logKind = "0";
@@ -67,7 +64,7 @@ namespace EvreTec
                             streamWriter.Write(byteArray, 0, byteArray.Length);
                         }
 
-                        using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                        using (var httpResponse = httpWebRequest.GetResponse())
                         {
                             sent = true;
                         }
@@ -86,7 +83,7 @@ namespace EvreTec
 
         public static async Task TrackError(Exception ex, Guid AppId)
         {
-            var IsSent = await TrackErrorWithResult(ex, AppId);
+            await TrackErrorWithResult(ex, AppId);
         }
 
         public static async Task<bool> TrackErrorWithResult(Exception ex, Guid AppId)
