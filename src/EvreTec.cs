@@ -59,9 +59,9 @@ namespace EvreTec
                         httpWebRequest.ContentType = "application/json";
                         httpWebRequest.ContentLength = byteArray.Length;
 
-                        using (var streamWriter = httpWebRequest.GetRequestStream())
+                        using (var requestStream = httpWebRequest.GetRequestStream())
                         {
-                            streamWriter.Write(byteArray, 0, byteArray.Length);
+                            requestStream.Write(byteArray, 0, byteArray.Length);
                         }
 
                         using (var httpResponse = httpWebRequest.GetResponse())
@@ -101,7 +101,7 @@ namespace EvreTec
                     Is64BitProcess = Environment.Is64BitProcess,
                     CurrentDirectory = Environment.CurrentDirectory,
                     SystemDirectory = Environment.SystemDirectory,
-                    CommandLine = CommandLine(),
+                    CommandLine = EntryAssemblyName(),
                     Version = GetVersion(),
                     StackTrace = ex.StackTrace ?? "No stack trace available",
                     Message = ex.Message
@@ -116,7 +116,7 @@ namespace EvreTec
                 return false;
             }
         }
-        private static string CommandLine()
+        private static string EntryAssemblyName()
         {
             return Assembly.GetEntryAssembly()?.GetName().Name;
         }
