@@ -54,7 +54,7 @@ namespace EvreTec
                         string json = JsonConvert.SerializeObject(er);
                         byte[] byteArray = Encoding.UTF8.GetBytes(json);
 
-                        var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                        var httpWebRequest = WebRequest.Create(url);
                         httpWebRequest.Method = "POST";
                         httpWebRequest.ContentType = "application/json";
                         httpWebRequest.ContentLength = byteArray.Length;
